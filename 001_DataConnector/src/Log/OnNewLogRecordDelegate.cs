@@ -1,0 +1,6 @@
+using DataConnector;
+
+namespace Log
+{
+    public delegate void OnNewLogRecordDelegate(string logRecord);
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace mpa
+{
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    internal class PLPowerOn
+    {
+        public ushort da;
+    };
+}
