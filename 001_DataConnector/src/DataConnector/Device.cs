@@ -261,7 +261,7 @@ namespace DataConnector
 			if (usedLoads == null)
 			{
 				selectedLoads = new List<Load>(device.loads.Count);
-				m_loads = (selectedIPS.mod == IPS_Mod.Mpa_02_05) ? 
+				m_loads = (selectedIPS.mod == IPS_Mod.MPA0205) ? 
 					CalcM_Vmpa0205(status, device, selectedLoads, calc_M) : 
 					CalcM_V(status, device, selectedLoads, calc_M);
 			}

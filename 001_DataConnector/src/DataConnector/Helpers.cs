@@ -12,9 +12,8 @@ using System;
 using System.Threading;
 using System.Net.Sockets;
 using System.IO.Ports;
-using static DataConnector.Packets;
+using DataConnector.Packets;
 using System.IO;
-using DataConnector.Properties;
 
 namespace DataConnector
 {

@@ -103,7 +103,7 @@ namespace DataConnector.Packets
             hex[2] = inBuffer[6];
             hex[3] = inBuffer[5];
 
-            return (float)Math.Round(BitConverter.ToSingle(hex, 0), 2);
+            return (float)System.Math.Round(BitConverter.ToSingle(hex, 0), 2);
         }
 
         public int ReadBoolean(Stream s)
