@@ -39,6 +39,7 @@ namespace DocumentConnector
 
             FileStream result = new FileStream(reportFileName, FileMode.Create);
 
+            package.Compatibility.IsWorksheets1Based = true;
             ExcelWorksheet worksheet = package.Workbook.Worksheets[1];
 
             ReportStrings strings = new ReportStrings(data);

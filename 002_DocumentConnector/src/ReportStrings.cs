@@ -80,7 +80,7 @@ namespace DocumentConnector
                 if (data.reportItems.Where(x => x.Device_status.SelectedIPSindex == i).Count() > 0)
                 {
                     IPS ips = device.ips[i];
-                    decimal a = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.mpa, false);
+                    decimal a = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.MPa, false);
                     decimal b = Math.GetBasicUnitsPressure(ips.upper_limit, MeasureUnits.bar, false);
                     decimal k = Math.GetBasicUnitsPressure(a, MeasureUnits.bar, true);
                     decimal l = Math.GetBasicUnitsPressure(b, MeasureUnits.bar, true);
@@ -108,19 +108,19 @@ namespace DocumentConnector
         private string ItemDeviceDetailsString(int i)
         {
             ReportItem item = data.reportItems[i];
-            return (item.Device_status.Mode == PressureMode.Pressure ? Settings.STR("{pressure_remain}") + ": " + item.Device_status.press + " " + Settings.STR("Pa") + " / " + Settings.STR("vacumetr") + ": " + item.Device_status.vacuum + " " + Settings.STR("bar") + " / " : "")
+            return (item.Device_status.Mode == PressureMode.Absolute ? Settings.STR("{pressure_remain}") + ": " + item.Device_status.press + " " + Settings.STR("Pa") + " / " + Settings.STR("vacumetr") + ": " + item.Device_status.vacuum + " " + Settings.STR("bar") + " / " : "")
                 + Settings.STR("{ips_position}") + ": " + (
                 (item.Device_status.ips1 ? 1 : 0) + (item.Device_status.ips2 ? 1 : 0) + (item.Device_status.ips3 ? 1 : 0) + (item.Device_status.ips4 ? 1 : 0)
                 ).ToString() + " / " + Settings.STR("ips_temp") + ", " + Settings.STR("temp_units") + ": " + item.Device_status.temp + " / " + Settings.STR("{load_names}") + ": "
                 + string.Concat(item.Loads.Select(x => x.name + ", "))
-                + (item.Device_status.Mode == PressureMode.Pressure ? Settings.STR("{summ_mass}") + ": " + item.Loads_mass + Settings.STR("kg") : Settings.STR("{summ_mass2}") + ": " + item.Loads_mass + Settings.STR("kg"));
+                + (item.Device_status.Mode == PressureMode.Absolute ? Settings.STR("{summ_mass}") + ": " + item.Loads_mass + Settings.STR("kg") : Settings.STR("{summ_mass2}") + ": " + item.Loads_mass + Settings.STR("kg"));
         }
 
         private string WarningMessage(int i)
         {
             ReportItem item = data.reportItems[i];
             IPS ips = device.ips[item.Device_status.SelectedIPSindex];
-            decimal lowerlimit = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.mpa, false);
+            decimal lowerlimit = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.MPa, false);
             decimal upperlimit = Math.GetBasicUnitsPressure(ips.upper_limit, MeasureUnits.bar, false);
             string VChechN = "";
             decimal target_value = item.Device_status.P_target;
