@@ -1,12 +1,22 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using DataConnector;
+using DeviceSimulator;
 using Xunit;
 
 namespace Tests.DataConnector
 {
+    [Collection("Files")]
     public class WorkerTests
     {
+        public WorkerTests()
+        {
+            // The program loads its settings, and with them the texts its log records use, first.
+            Settings.Load();
+        }
+
         [Fact]
         public void FakeDeviceDeliversStatusesUntilStopped()
         {
@@ -30,6 +40,69 @@ namespace Tests.DataConnector
             Status last = null;
             while (statuses.TryTake(out Status s)) last = s;
             Assert.False(last.isConnected);
+        }
+
+        [Fact]
+        public void PollsTheControllerOverTcp()
+        {
+            Controller controller = new Controller();
+            controller.Set(new[] { "temp=21.5", "press=3.25", "vacuum=-0.5", "ips2=1", "ips4=1", "manual=1", "vacuum_reset=1" });
+            using (TcpServer server = new TcpServer(controller, 0))
+            {
+                var statuses = new BlockingCollection<Status>();
+                var stopped = new ManualResetEventSlim();
+                bool reported = false;
+                Worker worker = new Worker(Tcp(server.Port, 5));
+                worker.AddCallback(statuses.Add);
+
+                worker.Start();
+                Status s = Take(statuses);
+                worker.Stop(ok => { reported = ok; stopped.Set(); });
+
+                Assert.True(s.isConnected);
+                Assert.Equal(new[] { 21.5f, 3.25f, -0.5f }, new[] { s.temp, s.press, s.vacuum });
+                Assert.Equal(new[] { false, true, false, true }, new[] { s.ips1, s.ips2, s.ips3, s.ips4 });
+                Assert.Equal(new[] { true, false, true }, new[] { s.manual, s.auto, s.vacuum_reset });
+                Assert.True(stopped.Wait(5000));
+                Assert.True(reported);
+                Status last = null;
+                while (statuses.TryTake(out Status next)) last = next;
+                Assert.False(last.isConnected);
+            }
+        }
+
+        [Fact]
+        public void TestConnectFailsWhenNothingListens()
+        {
+            bool? result = null;
+            using (TcpServer server = new TcpServer(new Controller(), 0))
+            {
+                new Worker(Tcp(server.Port, 1)).TestConnect(new OnTestCompleteDelegate(ok => result = ok));
+                Assert.True(result);
+
+                new Worker(Tcp(FreePort(), 1)).TestConnect(new OnTestCompleteDelegate(ok => result = ok));
+                Assert.False(result);
+            }
+        }
+
+        private static Settings Tcp(int port, int retries)
+        {
+            Settings s = Settings.GetDefault();
+            s.Connection.IsTcpMode = true;
+            s.Connection.Tcp_ip = "127.0.0.1";
+            s.Connection.Tcp_port = port;
+            s.Connection.FetchInterval = 20;
+            s.Connection.RetryCount = retries;
+            return s;
+        }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         internal static Status Take(BlockingCollection<Status> statuses)
