@@ -18,7 +18,7 @@ namespace WpfApplication1
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            if (Environment.OSVersion.Version.Major >= 6)
+            if (System.Environment.OSVersion.Version.Major >= 6)
             {
                 SetProcessDPIAware();
             }

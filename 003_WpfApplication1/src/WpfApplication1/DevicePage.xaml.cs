@@ -194,7 +194,7 @@ namespace WpfApplication1
 
         private void AddIPSBtn_Click(object sender, RoutedEventArgs e)
         {
-            DevVM.Source.AddIPS(IPS_Mod.module1, "", 0, 0, 0, 0, 0, 0);
+            DevVM.Source.AddIPS(IPS_Mod.MPA0205, "", 0, 0, 0, 0, 0, 0);
 
             IPSList.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateSource();
             CargoList.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateSource();

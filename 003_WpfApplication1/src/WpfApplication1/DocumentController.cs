@@ -135,13 +135,14 @@ namespace WpfApplication1
             get
             {
                 string temp = "";
-                // The loop starts at index 1, so the first load is not listed. Group loads show by
-                // name and the others by "№" and number, each followed by ", ". For example, loads
-                // [first, group "A", number 7] give "A, №7, " before trimming.
+                // The loop starts at index 1, so the first load is not listed. Weights, which carry
+                // no number, show by name and the others by "№" and number, each followed by
+                // ", ". For example, loads [first, weight "A", number 7] give "A, №7, " before
+                // trimming.
                 for (int i = 1; i < source.Loads.Count; i++)
                 {
                     DataConnector.Load load = source.Loads[i];
-                    if (load.type == DataConnector.LoadType.Grup)
+                    if (load.type == DataConnector.LoadType.Weight)
                         temp += (load.name + ", ");
                     else
                         temp += ("№" + load.number.ToString() + ", ");

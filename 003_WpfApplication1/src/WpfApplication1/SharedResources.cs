@@ -119,7 +119,7 @@ namespace WpfApplication1
             WorkModeList = new Dictionary<PressureMode, string>
             {
                 {PressureMode.Absolute,      Settings.STR(PressureMode.Absolute.ToString())       },
-                {PressureMode.Gauge,         Settings.STR(PressureMode.Gauge.ToString())          }
+                {PressureMode.Overpressure,  Settings.STR(PressureMode.Overpressure.ToString())   }
             };
             MesViewModel = new Dictionary<MeasureUnits, string>
             {

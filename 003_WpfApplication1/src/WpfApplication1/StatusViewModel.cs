@@ -71,7 +71,7 @@ namespace WpfApplication1
         {
             get
             {
-                if (Source != null && Source.Mode == PressureMode.Autonomous)
+                if (Source != null && Source.Mode == PressureMode.Overpressure)
                 {
                     return Visibility.Hidden;
                 }

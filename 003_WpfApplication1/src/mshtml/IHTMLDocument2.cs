@@ -12,6 +12,8 @@ namespace mshtml
     [ComImport]
     [TypeIdentifier]
     [Guid("332C4425-26CB-11D0-B483-00C04FD90119")]
+    // Declared with one method only, so its calls go through IDispatch by DispId, not a vtable slot.
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLDocument2 : IHTMLDocument
     {
         [MethodImplAttribute(MethodImplOptions.InternalCall)]
