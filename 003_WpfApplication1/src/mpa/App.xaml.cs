@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace mpa
+{
+    public partial class App : Application
+    {
+    }
+}
