@@ -21,25 +21,18 @@ namespace Tests.DataConnector
         public void FakeDeviceDeliversStatusesUntilStopped()
         {
             var statuses = new BlockingCollection<Status>();
-            var stopped = new ManualResetEventSlim();
-            bool reported = false;
             Worker worker = new Worker(Bench.Configured());
             worker.AddCallback(statuses.Add);
 
             worker.StartFake();
             Status first = Take(statuses);
             Status second = Take(statuses);
-            worker.Stop(ok => { reported = ok; stopped.Set(); });
 
             Assert.True(first.isConnected);
             Assert.Equal(49f, first.press);
             Assert.Equal(48f, second.press);
             Assert.Equal(23f, first.temp);
-            Assert.True(stopped.Wait(5000));
-            Assert.True(reported);
-            Status last = null;
-            while (statuses.TryTake(out Status s)) last = s;
-            Assert.False(last.isConnected);
+            Assert.False(StopAndTakeLast(worker, statuses).isConnected);
         }
 
         [Fact]
@@ -50,24 +43,17 @@ namespace Tests.DataConnector
             using (TcpServer server = new TcpServer(controller, 0))
             {
                 var statuses = new BlockingCollection<Status>();
-                var stopped = new ManualResetEventSlim();
-                bool reported = false;
                 Worker worker = new Worker(Tcp(server.Port, 5));
                 worker.AddCallback(statuses.Add);
 
                 worker.Start();
                 Status s = Take(statuses);
-                worker.Stop(ok => { reported = ok; stopped.Set(); });
 
                 Assert.True(s.isConnected);
                 Assert.Equal(new[] { 21.5f, 3.25f, -0.5f }, new[] { s.temp, s.press, s.vacuum });
                 Assert.Equal(new[] { false, true, false, true }, new[] { s.ips1, s.ips2, s.ips3, s.ips4 });
                 Assert.Equal(new[] { true, false, true }, new[] { s.manual, s.auto, s.vacuum_reset });
-                Assert.True(stopped.Wait(5000));
-                Assert.True(reported);
-                Status last = null;
-                while (statuses.TryTake(out Status next)) last = next;
-                Assert.False(last.isConnected);
+                Assert.False(StopAndTakeLast(worker, statuses).isConnected);
             }
         }
 
@@ -105,7 +91,24 @@ namespace Tests.DataConnector
             return port;
         }
 
-        internal static Status Take(BlockingCollection<Status> statuses)
+        /// <summary>
+        /// Stops the worker, checks that Stop reports the end of the polling thread and gives the
+        /// last snapshot delivered.
+        /// </summary>
+        private static Status StopAndTakeLast(Worker worker, BlockingCollection<Status> statuses)
+        {
+            var stopped = new ManualResetEventSlim();
+            bool reported = false;
+            worker.Stop(ok => { reported = ok; stopped.Set(); });
+
+            Assert.True(stopped.Wait(5000));
+            Assert.True(reported);
+            Status last = null;
+            while (statuses.TryTake(out Status s)) last = s;
+            return last;
+        }
+
+        private static Status Take(BlockingCollection<Status> statuses)
         {
             Assert.True(statuses.TryTake(out Status s, 5000));
             return s;
