@@ -30,6 +30,7 @@ namespace WpfApplication1
             Thread.CurrentThread.CurrentCulture = customCulture;
             Thread.CurrentThread.CurrentUICulture = customCulture;
             CultureInfo.DefaultThreadCurrentCulture = customCulture;
+            FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
             
             var settings = Settings.Load();
             SharedResources.Init();

@@ -50,6 +50,7 @@ namespace WpfApplication1
 
             ReportList.ItemsSource = Report.ReportItems;
             UpdateCustomLoads();
+            UpdateOutLimit();
         }
 
         public StatusViewModel StatusVM { get; private set; }

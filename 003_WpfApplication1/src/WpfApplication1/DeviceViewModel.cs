@@ -115,7 +115,7 @@ namespace WpfApplication1
                 }
                 return ipsList;
             }
-            private set { }
+            set { }
         }
 
         public ObservableCollection<LoadViewModel> Loads
@@ -131,7 +131,7 @@ namespace WpfApplication1
                 }
                 return loadList;
             }
-            private set { }
+            set { }
         }
 
         public ObservableCollection<LoadViewModel> LoadsAdded
