@@ -47,6 +47,11 @@ namespace Tests.mpa
             MpaDatas end = model.GetDatas(0, 95 * raw.m_fStep, 10);
             Assert.Equal(6, end.count);
             Assert.Equal(0, model.GetDatas(0, 1e9, 10).count);
+
+            // Only -1 asks for the newest points; another negative origin starts at the first one.
+            MpaDatas before = model.GetDatas(0, -5 * raw.m_fStep, 10);
+            Assert.Equal((0.0, 10), (before.origin, before.count));
+            Assert.Equal(Range(10), before.datas);
         }
 
         [Fact]
@@ -67,10 +72,13 @@ namespace Tests.mpa
             TArea lately = model.CalcLately(1500);
             Assert.Equal((1.0, 3.0, 2457L), (lately.m_nMin, lately.m_nMax, lately.m_nCount));
             Assert.Equal(3276L, model.CalcLately(1e6).m_nCount);
+
+            // Only -1 asks for all samples; another negative length is an empty area.
+            Assert.Equal(0L, model.CalcArea(1500, -500).m_nCount);
         }
 
         [Fact]
-        public void AreasOfAnEmptyModelAreZero()
+        public void AreasAfterClear()
         {
             MpaModel model = Model(Range(10));
             model.Clear();
@@ -81,6 +89,11 @@ namespace Tests.mpa
             Assert.Equal((0.0, 0.0, 0.0, 0L), (all.m_nAvg, all.m_nMin, all.m_nMax, all.m_nCount));
             Assert.Equal(0L, lately.m_nCount);
             Assert.Equal(0, model.GetDatas(0, -1, 10).count);
+
+            model.AddSample(2);
+            model.AddSample(4);
+            TArea refilled = model.CalcArea(0, -1);
+            Assert.Equal((3.0, 2.0, 4.0, 2L), (refilled.m_nAvg, refilled.m_nMin, refilled.m_nMax, refilled.m_nCount));
         }
 
         [Fact]
@@ -95,6 +108,9 @@ namespace Tests.mpa
 
             Assert.Equal(samples, loaded.GetDatas(0, 0, 2000).datas);
             Assert.Equal(100, loaded.GetSampleCount(3));
+            TArea all = loaded.CalcArea(0, -1);
+            Assert.Equal((-5.0, 999 * 0.37 - 5, 1000L), (all.m_nMin, all.m_nMax, all.m_nCount));
+            Assert.Equal(179.815, all.m_nAvg, 9);
         }
     }
 }

@@ -79,6 +79,11 @@ namespace mpa
 
         private readonly object m_Lock = new object();
         private readonly MpaGrade[] m_Grades;
+        /// <summary>The figures of all samples, kept as they are added.</summary>
+        private long m_nCount;
+        private double m_fSum;
+        private double m_fMin = double.MaxValue;
+        private double m_fMax = double.MinValue;
 
         /// <param name="folder">a working folder; this store keeps the samples in memory and writes nothing there</param>
         /// <param name="viewSize">the chart's default number of points</param>
@@ -112,6 +117,10 @@ namespace mpa
                 {
                     grade.Add(current);
                 }
+                m_nCount++;
+                m_fSum += current;
+                m_fMin = Math.Min(m_fMin, current);
+                m_fMax = Math.Max(m_fMax, current);
             }
         }
 
@@ -125,7 +134,7 @@ namespace mpa
 
         /// <summary>
         /// Up to count points of the grade from the one at originX (ms), or the newest count points
-        /// when originX is negative.
+        /// when originX is -1; another negative origin starts at the first point.
         /// </summary>
         public MpaDatas GetDatas(int grade, double originX, int count)
         {
@@ -134,22 +143,25 @@ namespace mpa
                 MpaGrade g = m_Grades[grade];
                 int total = g.m_Points.Count;
                 // A little slack, so that the origin of a point handed out before finds that point again.
-                int start = originX < 0
+                int start = originX == -1
                     ? Math.Max(0, total - count)
-                    : (int)Math.Min(total, Math.Floor(originX / g.m_fStep + 1e-6));
+                    : (int)Math.Min(total, Math.Max(0, Math.Floor(originX / g.m_fStep + 1e-6)));
                 int n = Math.Max(0, Math.Min(count, total - start));
                 return new MpaDatas { origin = start * g.m_fStep, datas = g.m_Points.GetRange(start, n).ToArray(), count = n };
             }
         }
 
-        /// <summary>The raw samples from begin (ms) for length ms, or all of them when length is negative.</summary>
+        /// <summary>
+        /// The raw samples from begin (ms) for length ms, or all of them when length is -1; another
+        /// negative length is an empty area.
+        /// </summary>
         public TArea CalcArea(double begin, double length)
         {
             lock (m_Lock)
             {
-                if (length < 0)
+                if (length == -1)
                 {
-                    return Area(0, Raw.Count);
+                    return All();
                 }
                 return Area(Index(begin), Index(begin + length));
             }
@@ -172,6 +184,10 @@ namespace mpa
                 {
                     grade.Clear();
                 }
+                m_nCount = 0;
+                m_fSum = 0;
+                m_fMin = double.MaxValue;
+                m_fMax = double.MinValue;
             }
         }
 
@@ -223,6 +239,15 @@ namespace mpa
         private int Index(double ms)
         {
             return (int)Math.Max(0, Math.Min(Raw.Count, Math.Floor(ms * SAMPLE_RATE / 1000)));
+        }
+
+        private TArea All()
+        {
+            if (m_nCount == 0)
+            {
+                return new TArea();
+            }
+            return new TArea { m_nAvg = m_fSum / m_nCount, m_nMin = m_fMin, m_nMax = m_fMax, m_nCount = m_nCount };
         }
 
         private TArea Area(int from, int to)
