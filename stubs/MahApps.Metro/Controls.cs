@@ -19,20 +19,7 @@ namespace MahApps.Metro.Controls
 
     public class ToggleSwitch : ToggleButton
     {
-        public static readonly DependencyProperty IsOnProperty = DependencyProperty.Register(
-            "IsOn", typeof(bool), typeof(ToggleSwitch), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
-
-        public bool IsOn
-        {
-            get { return (bool)GetValue(IsOnProperty); }
-            set { SetValue(IsOnProperty, value); }
-        }
-
-        protected override void OnToggle()
-        {
-            base.OnToggle();
-            IsOn = IsChecked == true;
-        }
+        public bool IsOn => IsChecked == true;
     }
 
     public static class DispatcherObjectExtensions

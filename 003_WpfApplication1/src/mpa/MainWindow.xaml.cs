@@ -765,6 +765,7 @@ namespace mpa
                 item.Tag = i;
                 m_comboTimeStep.Items.Add(item);
             }
+            m_comboTimeStep.SelectedIndex = m_Grade.m_nIdx;
         }
         void InitChart()
         {
@@ -1776,6 +1777,7 @@ namespace mpa
             this.BeginInvoke(new Action(() =>
             {
 
+                m_OriginX = 0;
                 RefreshChart();
             }), DispatcherPriority.Background);
         }
