@@ -50,6 +50,23 @@ namespace Tests.DataConnector
         }
 
         [Fact]
+        public void AirColumnRaisesThePressureOfGivenLoads()
+        {
+            Settings s = Bench.Configured();
+            foreach (PressureMode mode in new[] { PressureMode.Overpressure, PressureMode.Absolute })
+            {
+                s.Environment.Ips_gap = 0;
+                Status status = Bench.Target(200m, MeasureUnits.kPa, mode);
+                List<Load> used = Math.Calculate(s, status).selectedLoads;
+                decimal level = Math.Calculate(s, status, used).P;
+
+                // The piston stands 1 m above the gauge: the gauge sees the column of gas on top.
+                s.Environment.Ips_gap = 1000;
+                Assert.True(Math.Calculate(s, status, used).P > level, mode.ToString());
+            }
+        }
+
+        [Fact]
         public void Mpa0205TakesBowlAndPlateFirst()
         {
             Settings s = Bench.Configured(IPS_Mod.MPA0205);

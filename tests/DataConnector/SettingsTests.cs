@@ -44,6 +44,30 @@ namespace Tests.DataConnector
         }
 
         [Fact]
+        public void ConfigWithoutDeviceLoadsAndSaves()
+        {
+            File.WriteAllText("config.xml", "<?xml version=\"1.0\"?><Settings><AdditionalRoundDigits>1</AdditionalRoundDigits></Settings>");
+
+            Settings s = Settings.Load();
+
+            Assert.Null(s.GetDevice());
+            Assert.Equal(1, s.AdditionalRoundDigits);
+            Assert.True(s.Save());
+            Assert.Equal(1, Settings.Load().AdditionalRoundDigits);
+        }
+
+        [Fact]
+        public void UnreadableConfigIsNotOverwritten()
+        {
+            File.WriteAllText("config.xml", "<Settings><device_string>broken</device_string></Settings>");
+
+            Settings s = Settings.Load();
+
+            Assert.Empty(s.GetDevice().ips);
+            Assert.Equal("<Settings><device_string>broken</device_string></Settings>", File.ReadAllText("config.xml"));
+        }
+
+        [Fact]
         public void StrGivesTextAndTooltip()
         {
             Settings.Load();

@@ -71,6 +71,73 @@ namespace Tests.DataConnector
             }
         }
 
+        [Fact]
+        public void StartsPollingAfterASuccessfulTest()
+        {
+            Controller controller = new Controller();
+            controller.Set(new[] { "temp=21.5" });
+            using (TcpServer server = new TcpServer(controller, 0))
+            {
+                bool? result = null;
+                var statuses = new BlockingCollection<Status>();
+                Worker worker = new Worker(Tcp(server.Port, 1));
+                worker.AddCallback(statuses.Add);
+
+                worker.TestConnect(new OnTestCompleteDelegate(ok => result = ok));
+                worker.Start();
+                Status s = Take(statuses);
+
+                Assert.True(result);
+                Assert.True(s.isConnected);
+                Assert.Equal(21.5f, s.temp);
+                StopAndTakeLast(worker, statuses);
+            }
+        }
+
+        [Fact]
+        public void ClonedSettingsKeepTheChannelMap()
+        {
+            Controller controller = new Controller();
+            controller.Set(new[] { "press=3.25", "vacuum=-0.5" });
+            using (TcpServer server = new TcpServer(controller, 0))
+            {
+                Settings settings = Tcp(server.Port, 1);
+                // A controller wired with pressure and vacuum on each other's registers.
+                settings.Connection.deviceChannelMap.press = 2;
+                settings.Connection.deviceChannelMap.vacuum = 1;
+                var statuses = new BlockingCollection<Status>();
+                Worker worker = new Worker(settings.Clone());
+                worker.AddCallback(statuses.Add);
+
+                worker.Start();
+                Status s = Take(statuses);
+
+                Assert.Equal(new[] { -0.5f, 3.25f }, new[] { s.press, s.vacuum });
+                StopAndTakeLast(worker, statuses);
+            }
+        }
+
+        [Fact]
+        public void UnansweredIdentityQueryClosesTheConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Worker worker = new Worker(Tcp(((IPEndPoint)listener.LocalEndpoint).Port, 2));
+            worker.Start();
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                // The worker gives up on the identity after 1 s; the next attempt comes 3 s later.
+                client.ReceiveTimeout = 2500;
+                NetworkStream stream = client.GetStream();
+                byte[] request = new byte[64];
+                while (stream.Read(request, 0, request.Length) > 0)
+                {
+                }
+            }
+            StopAndTakeLast(worker, new BlockingCollection<Status>());
+            listener.Stop();
+        }
+
         private static Settings Tcp(int port, int retries)
         {
             Settings s = Settings.GetDefault();

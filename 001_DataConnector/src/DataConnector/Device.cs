@@ -596,7 +596,7 @@ namespace DataConnector
 		public static decimal Ro_c_abs(decimal P, decimal fi_0, decimal P_0, decimal t, decimal t_0, Gas gas)
 		{
 			if (gas == default(Gas))
-				return (3.4848e-3m * P - 9.024e-3m * fi_0 * (P / P_0) * (decimal)System.Math.Exp((double)(6.12e-2m * t))) / (273.15m + t_0);
+				return (3.4848e-3m * P - 9.024e-3m * fi_0 * (P / P_0) * (decimal)System.Math.Exp((double)(6.12e-2m * t_0))) / (273.15m + t_0);
 			else
 				return (1.25m - 4.55m * (decimal)System.Math.Pow(10.0, -3.0) * t_0 + 1.8m * (decimal)System.Math.Pow(10.0, -5.0) * t - 1.6m * (decimal)System.Math.Pow(10.0, -7.0) * t) * P / 101325.0m;
 		}
@@ -622,7 +622,7 @@ namespace DataConnector
 
 		public static decimal P_sup(decimal M, decimal g, decimal A_t, decimal beta, decimal Ro_c, decimal h)
 		{
-			return ((decimal)System.Math.Sqrt((double)(1.0m + 3.9994m * (M * g) / A_t * beta)) - 1.0m) / (2.0m * beta) - Ro_c * g * h;
+			return ((decimal)System.Math.Sqrt((double)(1.0m + 3.9994m * (M * g) / A_t * beta)) - 1.0m) / (2.0m * beta) + Ro_c * g * h;
 		}
 
 		public static decimal Sqrt(decimal x, decimal? guess = null)

@@ -66,6 +66,7 @@ namespace DataConnector
                 isStopped = isStopped,
                 isConnected = isConnected,
                 updateTime = updateTime,
+                P_target = P_target,
                 Mode = Mode,
                 Units = Units,
                 SelectedIPSindex = SelectedIPSindex
@@ -300,9 +301,7 @@ namespace DataConnector
             {
                 try
                 {
-                    // The Milliseconds component of the interval, so the value wraps within 0 to
-                    // 999.
-                    int updateTime = (DateTime.Now - lastUpdateTime).Milliseconds;
+                    int updateTime = (int)(DateTime.Now - lastUpdateTime).TotalMilliseconds;
                     lastUpdateTime = DateTime.Now;
 
                     P += dir;
@@ -388,10 +387,10 @@ namespace DataConnector
             {
                 try
                 {
-                    int updateTime = (DateTime.Now - lastUpdateTime).Milliseconds;
+                    int updateTime = (int)(DateTime.Now - lastUpdateTime).TotalMilliseconds;
                     lastUpdateTime = DateTime.Now;
-                    // Set false initially, by the watchdog and by nothing else here. A read error
-                    // alone keeps the old stream, and polling resumes on it.
+                    // Set false initially, by the watchdog and by Disconnect. A read error alone
+                    // keeps the old stream, and polling resumes on it.
                     if (actual.isConnected == false)
                     {
                         stream = Connect();
@@ -451,6 +450,9 @@ namespace DataConnector
                 catch (Exception e)
                 {
                     Log.Logger.Log($"{Settings.STR("connection_lost")}: {e.Message}");
+                    // A failed Connect may leave its port or socket open for the next attempt.
+                    if (actual.isConnected == false)
+                        Disconnect();
                     retry -= 1;
                     Thread.Sleep(3000); // 3 sec
                     if (retry > 0)
@@ -526,18 +528,19 @@ namespace DataConnector
         }
 
         /// <summary>
-        /// Closes whichever transport IsTcpMode selects. Any exception, including one from a
-        /// transport that was never opened, is ignored.
+        /// Closes whichever transport IsTcpMode selects and marks the link down. Any exception,
+        /// including one from a transport that was never opened, is ignored.
         /// </summary>
         private void Disconnect()
         {
+            actual.isConnected = false;
             try
             {
                 if (settings.Connection.IsTcpMode)
                 {
                     var ar = tcp_client.Client.BeginDisconnect(true, null, null);
                     ar.AsyncWaitHandle.WaitOne();
-                    tcp_client.EndConnect(ar);
+                    tcp_client.Client.EndDisconnect(ar);
                     tcp_client.Close();
                 }
                 else

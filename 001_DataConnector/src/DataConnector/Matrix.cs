@@ -61,6 +61,8 @@ namespace DataConnector
 		{
 			get
 			{
+				if (size == 1)
+					return this[0, 0];
 				if (size == 2)
 					return this[0, 0] * this[1, 1] - this[0, 1] * this[1, 0];
 

@@ -100,7 +100,8 @@ namespace DataConnector
 				retryCnt = retryCnt,
 				stopbits = stopbits,
 				tcp_ip = tcp_ip,
-				tcp_port = tcp_port
+				tcp_port = tcp_port,
+				deviceChannelMap = deviceChannelMap
 			};
 		}
 	}

@@ -83,7 +83,8 @@ namespace DataConnector
             }
 
             Settings s1 = GetDefault();
-            s1.Save();
+            if (!File.Exists("config.xml"))
+                s1.Save();
 
             return s1;
         }
@@ -126,7 +127,7 @@ namespace DataConnector
 
         public bool Save()
         {
-            device.loads.Sort(delegate(Load x, Load y)
+            device?.loads.Sort(delegate(Load x, Load y)
             {
                 return x.number.CompareTo(y.number);
             });
@@ -276,9 +277,10 @@ namespace DataConnector
             return new Settings()
             {
                 connection = this.connection.Clone(),
-                device = this.device.Clone(),
+                device = this.device?.Clone(),
                 device_string = this.device_string,
-                environment = this.environment.Clone()
+                environment = this.environment.Clone(),
+                AdditionalRoundDigits = this.AdditionalRoundDigits
             };
         }
     }

@@ -167,7 +167,6 @@ namespace WpfApplication1
                 return;
             }
 
-            // Status.Clone drops P_target: it is set on the copy.
             Status status = lastStatus.Clone();
             status.P_target = value;
             status.Mode = res.mode;

@@ -155,7 +155,8 @@ namespace DataConnector.Packets
 
             inBuffer[bytesAvail] = (byte)s.ReadByte();
             inBuffer[bytesAvail + 1] = (byte)s.ReadByte();
-            Util.CheckCRC(inBuffer, bytesAvail + 2);
+            if (!Util.CheckCRC(inBuffer, bytesAvail + 2))
+                throw new InvalidDataException();
 
             return res;
         }
