@@ -31,13 +31,14 @@ namespace DocumentConnector
             {
                 throw new IOException("Не удалось открыть файл шаблона. Ошибка системы: " + ex.Message);
             }
+            using ExcelPackage openedPackage = package;
 
             if (data.reportItems == null || data.reportItems.Count == 0)
             {
                 throw new Exception("Нет данных для отчета");
             }
 
-            FileStream result = new FileStream(reportFileName, FileMode.Create);
+            using FileStream result = new FileStream(reportFileName, FileMode.Create);
 
             package.Compatibility.IsWorksheets1Based = true;
             ExcelWorksheet worksheet = package.Workbook.Worksheets[1];

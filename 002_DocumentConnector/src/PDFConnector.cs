@@ -23,7 +23,7 @@ namespace DocumentConnector
 
         public void MakeReport(string reportFileName, ReportData data)
         {
-            FileStream result = new FileStream(reportFileName, FileMode.Create);
+            using FileStream result = new FileStream(reportFileName, FileMode.Create);
 
             string body = MakeHtml(data);
 

@@ -80,7 +80,7 @@ namespace DocumentConnector
                 if (data.reportItems.Where(x => x.Device_status.SelectedIPSindex == i).Count() > 0)
                 {
                     IPS ips = device.ips[i];
-                    decimal a = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.MPa, false);
+                    decimal a = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.bar, false);
                     decimal b = Math.GetBasicUnitsPressure(ips.upper_limit, MeasureUnits.bar, false);
                     decimal k = Math.GetBasicUnitsPressure(a, MeasureUnits.bar, true);
                     decimal l = Math.GetBasicUnitsPressure(b, MeasureUnits.bar, true);
@@ -112,7 +112,7 @@ namespace DocumentConnector
                 + Settings.STR("{ips_position}") + ": " + (
                 (item.Device_status.ips1 ? 1 : 0) + (item.Device_status.ips2 ? 1 : 0) + (item.Device_status.ips3 ? 1 : 0) + (item.Device_status.ips4 ? 1 : 0)
                 ).ToString() + " / " + Settings.STR("ips_temp") + ", " + Settings.STR("temp_units") + ": " + item.Device_status.temp + " / " + Settings.STR("{load_names}") + ": "
-                + string.Concat(item.Loads.Select(x => x.name + ", "))
+                + string.Concat((item.Loads ?? item.Settings.GetDevice().loads).Select(x => x.name + ", "))
                 + (item.Device_status.Mode == PressureMode.Absolute ? Settings.STR("{summ_mass}") + ": " + item.Loads_mass + Settings.STR("kg") : Settings.STR("{summ_mass2}") + ": " + item.Loads_mass + Settings.STR("kg"));
         }
 
@@ -120,7 +120,7 @@ namespace DocumentConnector
         {
             ReportItem item = data.reportItems[i];
             IPS ips = device.ips[item.Device_status.SelectedIPSindex];
-            decimal lowerlimit = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.MPa, false);
+            decimal lowerlimit = Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.bar, false);
             decimal upperlimit = Math.GetBasicUnitsPressure(ips.upper_limit, MeasureUnits.bar, false);
             string VChechN = "";
             decimal target_value = item.Device_status.P_target;

@@ -67,12 +67,27 @@ namespace Tests.DocumentConnector
         public void WarningComparesTargetWithIpsLimits()
         {
             ReportData data = Protocol();
-            data.reportItems.Add(Item(data.reportItems[0].Settings, 3, 1m, 1m));
+            // The IPS (MPA14) spans 4 to 100 bar: 0.3 MPa lies below it, 3 MPa inside.
+            data.reportItems.Add(Item(data.reportItems[0].Settings, 3, 0.3m, 0.3m));
+            data.reportItems.Add(Item(data.reportItems[0].Settings, 4, 3m, 3m));
             ReportStrings strings = new ReportStrings(data);
 
             Assert.Equal("", strings.GetStringFor("{warning_message}", 0));
             Assert.Contains(Settings.STR("{warning_greater_max}"), strings.GetStringFor("{warning_message}", 1));
             Assert.Contains(Settings.STR("{warning_lower_min}"), strings.GetStringFor("{warning_message}", 2));
+            Assert.Equal("", strings.GetStringFor("{warning_message}", 3));
+            Assert.Contains("(4.0...100 " + Settings.STR("MPa") + ")", strings.GetStringFor("{device_name}"));
+        }
+
+        [Fact]
+        public void ItemWithoutLoadListNamesAllLoads()
+        {
+            ReportData data = Protocol();
+            data.reportItems[0].Loads = null;
+
+            string details = new ReportStrings(data).GetStringFor("{device_details}", 0);
+
+            Assert.Contains("1, 2, 3, 4, Г, ", details);
         }
 
         [Fact]

@@ -131,7 +131,7 @@ namespace WpfApplication1
 
         /// <summary>
         /// The target is out of limit as ReportStrings' warning tells it: above the IPS's upper
-        /// limit (bar) or below its lower limit (MPa).
+        /// limit or below its lower limit, both in bar.
         /// </summary>
         private void UpdateOutLimit()
         {
@@ -144,7 +144,7 @@ namespace WpfApplication1
             IPS ips = device.ips[selectedIPSindex];
             decimal p = DataConnector.Math.GetBasicUnitsPressure(value, res.selectedUnits);
             res.IsOutLimit = p > DataConnector.Math.GetBasicUnitsPressure(ips.upper_limit, MeasureUnits.bar)
-                || p < DataConnector.Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.MPa);
+                || p < DataConnector.Math.GetBasicUnitsPressure(ips.lower_limit, MeasureUnits.bar);
         }
 
         private void CalcBtn_Click(object sender, RoutedEventArgs e)
