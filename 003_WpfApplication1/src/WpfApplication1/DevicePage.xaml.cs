@@ -78,8 +78,6 @@ namespace WpfApplication1
             if (!SaveBtn.IsEnabled)
                 return;
 
-            var isValid = IsValid(this);
-
             SaveSuccessLabel.IsEnabled = false;
             SaveSuccessLabel.Visibility = Visibility.Hidden;
 
@@ -89,6 +87,8 @@ namespace WpfApplication1
                 try { ((TextBox)FocusedControl).GetBindingExpression(TextBox.TextProperty).UpdateSource(); }
                 catch (Exception ex) { Log.Logger.Log(ex.Message); }
             }
+
+            var isValid = IsValid(this);
 
             //проверка валидности возводимых в степень коэффициентов P и T
             foreach (var child in FindLogicalChildren<ListView>(this))
@@ -288,7 +288,7 @@ namespace WpfApplication1
             }
             else
             {
-                AddIPSBtn.IsEnabled = true;
+                AddIPSBtn.SetBinding(IsEnabledProperty, "res.IsPasswordEntered");
             }
         }
 

@@ -34,12 +34,12 @@ namespace WpfApplication1
         public Handshake Handshake { get { return handshake; } set { handshake = value; OnPropertyChanged("Handshake"); } }
         public StopBits Stopbits { get { return stopbits; } set { stopbits = value; OnPropertyChanged("Stopbits"); } }
         public int FetchInterval { get { return fetchInterval; } set { fetchInterval = value; OnPropertyChanged("FetchInterval"); } }
-        public bool IsTcpMode { get { return isTcpMode;  } set { isTcpMode = value; OnPropertyChanged("IsTcpMode"); } }
+        public bool IsTcpMode { get { return isTcpMode;  } set { isTcpMode = value; OnPropertyChanged("IsTcpMode"); OnPropertyChanged("IsComMode"); } }
         /// <summary>
         /// Stores the negation in the shared field, so setting IsComMode = true makes IsTcpMode
-        /// read false; this setter raises only the "IsComMode" name.
+        /// read false; each setter raises both names.
         /// </summary>
-        public bool IsComMode { get { return !isTcpMode;  } set { isTcpMode = !value; OnPropertyChanged("IsComMode"); } }
+        public bool IsComMode { get { return !isTcpMode;  } set { isTcpMode = !value; OnPropertyChanged("IsComMode"); OnPropertyChanged("IsTcpMode"); } }
 
         public string Tcp_ip { get { return tcp_ip; } set { tcp_ip = value; OnPropertyChanged("Tcp_ip"); } }
         public int Tcp_port { get { return tcp_port; } set { tcp_port = value; OnPropertyChanged("Tcp_port"); } }
@@ -91,7 +91,7 @@ namespace WpfApplication1
         public double Press { get { return source.Press; } set { source.Press = value; OnPropertyChanged("Press"); } }
         public double Humidity { get { return source.Humidity; } set { source.Humidity = value; OnPropertyChanged("Humidity"); } }
         public double Ips_gap { get { return source.Ips_gap; } set { source.Ips_gap = value; OnPropertyChanged("Ips_gap"); } }
-        public Gas Gas { get { return source.Gas; } set { source.Gas = value; OnPropertyChanged("Gas"); } }
+        public Gas Gas { get { return source.Gas; } set { source.Gas = value; OnPropertyChanged("Gas"); OnPropertyChanged("Gas_string"); } }
         /// <summary>
         /// Maps each Gas value to the display text from Settings.STR; only Air and Nitrous are
         /// keys.
@@ -186,7 +186,7 @@ namespace WpfApplication1
             get { return ips; }
         }
 
-        public IPS_Mod Mod { get { return ips.mod; } set { ips.mod = value; OnPropertyChanged("Mod"); } }
+        public IPS_Mod Mod { get { return ips.mod; } set { ips.mod = value; OnPropertyChanged("Mod"); OnPropertyChanged("_Name"); } }
         public string _Name { get { return Name[ips.mod]; } set { } }
         /// <summary>
         /// After storing the number, sets parent.IpsHeader and parent.IpsVisible to null; the
@@ -340,6 +340,8 @@ namespace WpfApplication1
                                                                 else if (load.number == int.MaxValue)
                                                                     load.number = parentDevice.GetNumberforLoad();
                                                                 OnPropertyChanged("Type");
+                                                                OnPropertyChanged("TypeStr");
+                                                                OnPropertyChanged("Number");
             }
         }
             

@@ -132,6 +132,8 @@ namespace WpfApplication1
             {
                 this.ConnectionSuccessLabel.Content = "Ошибка сохранения";
                 this.ConnectionSuccessLabel.Foreground = new SolidColorBrush(Color.FromRgb(0xd0, 0x02, 0x1b));
+                SaveBtn.IsEnabled = true;
+                testConnect.IsEnabled = true;
             }
             this.ConnectionSuccessLabel.IsEnabled = true;
             this.ConnectionSuccessLabel.Visibility = System.Windows.Visibility.Visible;
@@ -237,6 +239,12 @@ namespace WpfApplication1
             }
             ConnectionSuccessLabel.IsEnabled = true;
             ConnectionSuccessLabel.Visibility = Visibility.Visible;
+
+            //Возобновляем остановленный рабочий поток
+            if (SharedResources.UseFakeThread)
+                res.worker.StartFake();
+            else
+                res.worker.Start();
 
             SaveBtn.IsEnabled = true;
             testConnect.IsEnabled = true;

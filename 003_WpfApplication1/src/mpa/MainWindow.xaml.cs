@@ -626,7 +626,7 @@ namespace mpa
                         m_uBigDataSum = sum;
                         if (len <= 60 - 12)
                         {
-                            Array.Copy(prot.payload, 12, m_aBigData, 0, len - 12);
+                            Array.Copy(prot.payload, 12, m_aBigData, 0, len);
                             HandleBigData();
                         }
                         else
@@ -680,8 +680,8 @@ namespace mpa
                         return;
                     }
                     Protocol prot = (Protocol)Utils.BytesToStruct(m_UartBuf, typeof(Protocol));
-                    HandleProtocol(prot);
                     m_UartCount = 0;
+                    HandleProtocol(prot);
                 }
 
                 while (sp.BytesToRead >= 64)
@@ -1283,7 +1283,7 @@ namespace mpa
 
 
             m_txtGrade.Text = Convert.ToString(m_nGrade);
-            m_txtHz.Text = (m_nSampleCount / ((DateTime.Now.Ticks - m_nStartTime) / 1000.0)).ToString();
+            m_txtHz.Text = (m_nSampleCount / ((DateTime.Now.Ticks - m_nStartTime) / (double)TimeSpan.TicksPerSecond)).ToString();
             m_labelVoltage.Content = m_fVoltage.ToString() + "V";
             m_dataRefresh = 0;
 
@@ -2203,6 +2203,14 @@ namespace mpa
                 }
                 string openUrl = jo["url"].ToString();
                 string title = jo["title"].ToString();
+
+                Uri uri;
+                if (!Uri.TryCreate(openUrl, UriKind.Absolute, out uri)
+                    || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+                    || (uri.Host != "notice.example" && uri.Host != "portal.example"))
+                {
+                    return;
+                }
 
                 PopBrowser(title, openUrl);
             }

@@ -16,7 +16,7 @@ namespace mpa
     internal class PLData
     {
         public uint sequence;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14 * 4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
         public Sample[] samples = new Sample[14];
     };
 }

@@ -16,6 +16,7 @@ namespace utils
             this.m_localport = localport;
             ThreadStart childThread = new ThreadStart(this.CallToChildThread);
             this.m_childThread = new Thread(childThread);
+            this.m_childThread.IsBackground = true;
             this.m_childThread.Start();
         }
 
@@ -25,9 +26,10 @@ namespace utils
             tcpListener.Start();
             while (true)
             {
+                TcpClient client1 = null;
                 try
                 {
-                    TcpClient client1 = tcpListener.AcceptTcpClient();
+                    client1 = tcpListener.AcceptTcpClient();
                     TcpClient client2 = new TcpClient("localhost", this.m_localport);
                     client1.SendTimeout = 300000;
                     client1.ReceiveTimeout = 300000;
@@ -41,7 +43,7 @@ namespace utils
                 }
                 catch
                 {
-
+                    client1?.Close();
                 }
             }
         }

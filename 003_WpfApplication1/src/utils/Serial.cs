@@ -116,7 +116,7 @@ namespace utils
                             String portName = Marshal.PtrToStringUni(m.LParam + Marshal.SizeOf(typeof(DEV_BROADCAST_PORT_Fixed)));
                             Action ac = () =>
                             {
-                                PortChange(0, portName);
+                                PortChange(1, portName);
                             };
                             ac.BeginInvoke(new AsyncCallback((ar) =>
                             {
@@ -134,7 +134,7 @@ namespace utils
 
                             Action ac = () =>
                             {
-                                PortChange(1, portName);
+                                PortChange(2, portName);
                             };
                             ac.BeginInvoke(new AsyncCallback((ar) =>
                             {
