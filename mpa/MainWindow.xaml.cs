@@ -82,7 +82,7 @@ namespace mpa
         private PLConfig2 m_conf2 = new PLConfig2();
         private PLVersion m_Version = new PLVersion();
         private string m_strSerialName = "";
-        private byte[] m_UartBuf = new byte[64];
+        private byte[] m_UartBuf = new byte[Protocol.PROTO_SIZE];
 
         int m_nDebug = 0;
 
@@ -493,7 +493,7 @@ namespace mpa
 
         private void HandleSample(Protocol prot)
         {
-            if (prot.cmd != 33)
+            if (prot.cmd != Protocol.CMD_RESULT)
             {
                 return;
             }
@@ -589,10 +589,10 @@ namespace mpa
         {
             switch (prot.cmd)
             {
-                case 33:
+                case Protocol.CMD_RESULT:
                     HandleSample(prot);
                     break;
-                case 17:
+                case Protocol.CMD_RES_VERSION:
                     {
                         byte[] buf2 = new byte[60];
 
@@ -610,7 +610,7 @@ namespace mpa
 
                     }
                     break;
-                case 66:
+                case Protocol.CMD_REQ_BIG_DATA_FIRST:
                     {
                         uint what = BitConverter.ToUInt32(prot.payload, 0);
                         uint len = BitConverter.ToUInt32(prot.payload, 4);
@@ -637,7 +637,7 @@ namespace mpa
 
                     }
                     break;
-                case 64:
+                case Protocol.CMD_REQ_BIG_DATA:
                     if (m_aBigData == null)
                     {
                         return;
@@ -665,17 +665,17 @@ namespace mpa
             {
 
                 SerialPort sp = (SerialPort)sender;
-                byte[] buf = new byte[64];
+                byte[] buf = new byte[Protocol.PROTO_SIZE];
 
                 while (sp.BytesToRead > 0)
                 {
 
 
 
-                    m_UartCount += sp.Read(m_UartBuf, m_UartCount, 64 - m_UartCount);
+                    m_UartCount += sp.Read(m_UartBuf, m_UartCount, Protocol.PROTO_SIZE - m_UartCount);
 
 
-                    if (m_UartCount != 64)
+                    if (m_UartCount != Protocol.PROTO_SIZE)
                     {
                         return;
                     }
@@ -684,11 +684,11 @@ namespace mpa
                     HandleProtocol(prot);
                 }
 
-                while (sp.BytesToRead >= 64)
+                while (sp.BytesToRead >= Protocol.PROTO_SIZE)
                 {
 
 
-                    sp.Read(buf, 0, 64);
+                    sp.Read(buf, 0, Protocol.PROTO_SIZE);
 
                     Protocol prot = (Protocol)Utils.BytesToStruct(buf, typeof(Protocol));
                     HandleProtocol(prot);
@@ -931,7 +931,7 @@ namespace mpa
                     byte[] b2 = Utils.StructToBytes(new PLConfig2());
                     read.len = (ushort)b2.Length;
                 }
-                prot.cmd = 50;
+                prot.cmd = Protocol.CMD_REQ_READ_CONFIG;
 
 
                 prot.SetPayload(read);
@@ -978,20 +978,20 @@ namespace mpa
                     m_serialPort.ReadExisting();
                 }
 
-                SendCmd(24);
+                SendCmd(Protocol.CMD_REQ_STOP);
                 System.Threading.Thread.Sleep(100);
-                SendCmd(24);
+                SendCmd(Protocol.CMD_REQ_STOP);
                 System.Threading.Thread.Sleep(100);
-                SendCmd(24);
+                SendCmd(Protocol.CMD_REQ_STOP);
 
                 System.Threading.Thread.Sleep(100);
                 Protocol prot = new Protocol();
-                SendCmd(16);
+                SendCmd(Protocol.CMD_REQ_VERSION);
 
                 System.Threading.Thread.Sleep(200);
-                SendCmd(16);
+                SendCmd(Protocol.CMD_REQ_VERSION);
                 System.Threading.Thread.Sleep(200);
-                SendCmd(16);
+                SendCmd(Protocol.CMD_REQ_VERSION);
             }
             catch (Exception)
             {
@@ -1037,7 +1037,7 @@ namespace mpa
 
             Protocol prot = new Protocol();
 
-            prot.cmd = 22;
+            prot.cmd = Protocol.CMD_REQ_START;
             PLStart start = new PLStart();
 
             if (m_Version.hw == VELDATIX650)
@@ -1077,11 +1077,11 @@ namespace mpa
             if (m_bRun)
             {
                 m_bRun = false;
-                SendCmd(24);
+                SendCmd(Protocol.CMD_REQ_STOP);
                 System.Threading.Thread.Sleep(100);
-                SendCmd(24);
+                SendCmd(Protocol.CMD_REQ_STOP);
                 System.Threading.Thread.Sleep(100);
-                SendCmd(24);
+                SendCmd(Protocol.CMD_REQ_STOP);
             }
 
             m_Timer.Stop();
@@ -1964,7 +1964,7 @@ namespace mpa
         {
             Protocol prot = new Protocol();
 
-            prot.cmd = 18;
+            prot.cmd = Protocol.CMD_REQ_POWERON;
             PLPowerOn power = new PLPowerOn();
             power.da = CalcVoltage(m_txtVoltage.Text);
             prot.SetPayload(power);
@@ -2053,7 +2053,7 @@ namespace mpa
             uint count = (totle + 60 - 1) / 60;
 
             Protocol prot = new Protocol();
-            prot.cmd = 66;
+            prot.cmd = Protocol.CMD_REQ_BIG_DATA_FIRST;
             int index = 0;
 
             uint sum = 0;
@@ -2095,7 +2095,7 @@ namespace mpa
             {
 
             }
-            prot.cmd = 64;
+            prot.cmd = Protocol.CMD_REQ_BIG_DATA;
             for (int i = 1; i < count; i++)
             {
                 if ((totle - index) > 60)
@@ -2122,8 +2122,8 @@ namespace mpa
 
             try
             {
-                byte[] arr = new byte[64];
-                for (int i = 0; i < 64; i++)
+                byte[] arr = new byte[Protocol.PROTO_SIZE];
+                for (int i = 0; i < Protocol.PROTO_SIZE; i++)
                 {
                     arr[i] = 0;
                 }
