@@ -35,10 +35,7 @@ namespace DocumentConnector
             XmlSerializer xml = new XmlSerializer(typeof(ReportData));
             using (FileStream file = new FileStream(fileName, FileMode.Create))
             {
-                using (MemoryStream stream = new MemoryStream())
-                {
-                    xml.Serialize(file, this);
-                }
+                xml.Serialize(file, this);
             }
         }
         public static ReportData Load(string fileName)

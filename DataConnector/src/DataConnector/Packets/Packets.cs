@@ -142,7 +142,7 @@ namespace DataConnector.Packets
                 read_len += n;
             } while (read_len != total_len);
 
-            int params_n = (int)inBuffer[total_len - 1];
+            int params_n = inBuffer[total_len - 1];
             List<string> res = new List<string>(params_n);
 
             for (int i = 0; i < params_n; ++i)
