@@ -92,7 +92,7 @@ namespace WpfApplication1
             }
         }
 
-        public Dictionary<MeasureUnits, string> Units => SharedResources.MesViewModel;
+        public Dictionary<MeasureUnits, string> Units => SharedResources.MeasureUnitsList;
 
         public MeasureUnits SelectedUnits
         {

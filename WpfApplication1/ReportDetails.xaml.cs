@@ -23,7 +23,7 @@ namespace WpfApplication1
             InitializeComponent();
             this.Title = "Результат измерения №" + vm.RecordID;
             this.DataContext = vm;
-            GasLabel.Content = EnvViewModel.GasViewModel[vm.Source.Settings.Environment.Gas];
+            GasLabel.Content = EnvViewModel.GasList[vm.Source.Settings.Environment.Gas];
             this.bindLocation = bindLocation;
             this.AllowsTransparency = true;
             this.WindowStyle = System.Windows.WindowStyle.None;

@@ -44,13 +44,13 @@ namespace WpfApplication1
             };
 
             //Bindings to gas and port comboboxes
-            foreach (KeyValuePair<Gas, string> item in EnvViewModel.GasViewModel)
+            foreach (KeyValuePair<Gas, string> item in EnvViewModel.GasList)
             {
                 Button item_button = new Button() { Style = (Style)this.FindResource("ComboboxItemStyle"), Content = item.Value, Tag = item.Key };
                 item_button.Click += this.GasComboItemButton_Click;
                 ((StackPanel)GasComboBox.DropDownContent).Children.Add(item_button);
             }
-            this.GasComboBox.Content = EnvViewModel.GasViewModel[this.res.settings.Environment.Gas];
+            this.GasComboBox.Content = EnvViewModel.GasList[this.res.settings.Environment.Gas];
             this.GasComboBox.Tag = this.res.settings.Environment.Gas;
 
             foreach (string item in Connection.Ports)
@@ -79,7 +79,7 @@ namespace WpfApplication1
         private void GasComboItemButton_Click(object sender, RoutedEventArgs e)
         {
             this.res.settings.Environment.Gas = (Gas)((Button)sender).Tag;
-            this.GasComboBox.Content = EnvViewModel.GasViewModel[this.res.settings.Environment.Gas];
+            this.GasComboBox.Content = EnvViewModel.GasList[this.res.settings.Environment.Gas];
             this.GasComboBox.Tag = this.res.settings.Environment.Gas;
             this.GasComboBox.IsOpen = false;
         }

@@ -36,7 +36,7 @@ namespace WpfApplication1
         public bool saveCommited;
 
         public static Dictionary<PressureMode, string> WorkModeList;
-        public static Dictionary<MeasureUnits, string> MesViewModel;
+        public static Dictionary<MeasureUnits, string> MeasureUnitsList;
 
         public SharedResources()
         {
@@ -121,7 +121,7 @@ namespace WpfApplication1
                 {PressureMode.Absolute,      Settings.STR(PressureMode.Absolute.ToString())       },
                 {PressureMode.Overpressure,  Settings.STR(PressureMode.Overpressure.ToString())   }
             };
-            MesViewModel = new Dictionary<MeasureUnits, string>
+            MeasureUnitsList = new Dictionary<MeasureUnits, string>
             {
                 // Отображаемые измерительные единицы (в главном окне - уровень 2 вкладки АПМХ Поверка на эталонах)
                 {MeasureUnits.Pa,            Settings.STR("Pa")         },

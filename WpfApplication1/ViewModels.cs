@@ -96,13 +96,13 @@ namespace WpfApplication1
         /// Maps each Gas value to the display text from Settings.STR; only Air and Nitrous are
         /// keys.
         /// </summary>
-        public static Dictionary<Gas, string> GasViewModel = new Dictionary<Gas, string>()
+        public static Dictionary<Gas, string> GasList = new Dictionary<Gas, string>()
         {
             { Gas.Air, Settings.STR("Air", false) },
             { Gas.Nitrous, Settings.STR("Nitrous", false) },
         };
         /// <summary>
-        /// Looks the text up through Settings.STR directly rather than through GasViewModel, so it
+        /// Looks the text up through Settings.STR directly rather than through GasList, so it
         /// is read-only and computed on each get.
         /// </summary>
         public string Gas_string { get { return Settings.STR(source.Gas.ToString(), false); } }
